@@ -16,7 +16,9 @@ namespace Obmeza
     /// </summary>
     internal static class Cloud
     {
-        public const string Base = "https://backend-project.example";
+        // OBMEZA_CLOUD points the program at another server, such as the cloud stand-in of a run here.
+        public static readonly string Override = Environment.GetEnvironmentVariable("OBMEZA_CLOUD");
+        public static readonly string Base = Override ?? "https://backend-project.example";
         /// <summary>
         /// Sent only on /functions/ requests. LatestVersionAsync overwrites it when version.json
         /// carries a region.
@@ -392,7 +394,7 @@ namespace Obmeza
         public static async Task<JObject> LatestVersionAsync()
         {
             // Cache bust, so a stale copy isn't served right after a publish.
-            var res = await Http.GetAsync($"https://updates.example/windows/version.json?t={DateTime.UtcNow.Ticks}");
+            var res = await Http.GetAsync($"{Override ?? "https://updates.example"}/windows/version.json?t={DateTime.UtcNow.Ticks}");
             if (!res.IsSuccessStatusCode) return null;
             var json = JObject.Parse(await res.Content.ReadAsStringAsync());
             // A region here changes the x-region header on every later function call.

@@ -54,7 +54,7 @@ sealed class LiveStream : IDisposable
             // Vocab and title are cut before escaping, so the escaped query can be longer than
             // these limits.
             if (vocab.Length > 900) vocab = vocab.Substring(0, 900);
-            var url = "wss://project.example/functions/v1/stream?lang=" + Uri.EscapeDataString(lang)
+            var url = (Cloud.Override?.Replace("http", "ws") ?? "wss://project.example") + "/functions/v1/stream?lang=" + Uri.EscapeDataString(lang)
                 + "&app=" + Uri.EscapeDataString(app ?? "")
                 + "&title=" + Uri.EscapeDataString((title ?? "").Length <= 120 ? title ?? "" : title!.Substring(0, 120))
                 + "&vocab=" + Uri.EscapeDataString(vocab)

@@ -118,7 +118,14 @@ namespace Obmeza
                    (hasSpace ? "" : $" {combo} + Space for hands-free.");
         }
 
-        static void Open(string url) { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } }
+        static void Open(string url)
+        {
+            // Only absolute http and https URIs reach Process.Start. Any other scheme returns
+            // silently, since it could start a program.
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+                return;
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        }
 
         void BuildMenu()
         {
