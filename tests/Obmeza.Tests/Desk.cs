@@ -112,12 +112,13 @@ static class Desk
         return text;
     }
 
-    // Waits for a tray balloon and returns its title and text on two lines.
-    public static string Balloon()
+    // Waits for the tray balloon with this title, closes it and returns its text.
+    public static string Balloon(string title)
     {
         Form? b = null;
-        Assert.True(Wait(() => (b = Open("BalloonWindow")) != null), "no balloon");
-        var text = Private(b!, "title") + "\n" + Private(b!, "text");
+        Assert.True(Wait(() => (b = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f =>
+            f.GetType().Name == "BalloonWindow" && Private(f, "title").StartsWith(title)))) != null), "no balloon " + title);
+        var text = Private(b!, "text");
         Ui(() => b!.Close());
         return text;
     }

@@ -20,7 +20,7 @@ public class StartTests
 
         Desk.Start();
         Assert.Empty(Desk.Ui(() => Application.OpenForms.OfType<WelcomeForm>().ToList()));
-        Assert.StartsWith("Obmeza is running", Desk.Balloon());
+        Assert.StartsWith("Hold Ctrl + Win and speak.", Desk.Balloon("Obmeza is running"));
         Desk.Stop();
     }
 
