@@ -335,15 +335,16 @@ namespace Obmeza
 
             Dictionary.Put(fix.Word, oldHeard.Concat(new[] { fix.HeardAs }), oldWord);
             main?.DictionaryChanged();
+            tray.ShowBalloonTip(6000, "Obmeza learned \"" + fix.Word + "\"",
+                "Next time \"" + fix.HeardAs + "\" will be typed as \"" + fix.Word + "\". Click to undo.", ToolTipIcon.Info);
             // Undo returns the dictionary to its earlier state: it removes a word that didn't
-            // exist, or puts back the old spelling and heard-as list.
+            // exist, or puts back the old spelling and heard-as list. Set after the balloon shows,
+            // since showing it closes the one before, and that close drops the pending undo.
             balloonUndo = () => {
                 if (old == null) Dictionary.Remove(fix.Word);
                 else Dictionary.Put(oldWord, oldHeard, fix.Word);
                 main?.DictionaryChanged();
             };
-            tray.ShowBalloonTip(6000, "Obmeza learned \"" + fix.Word + "\"",
-                "Next time \"" + fix.HeardAs + "\" will be typed as \"" + fix.Word + "\". Click to undo.", ToolTipIcon.Info);
         }
 
         // ---------- dictating (hold-to-talk) ----------
