@@ -112,14 +112,17 @@ static class Desk
         return text;
     }
 
-    // Waits for the tray balloon with this title, closes it and returns its text.
-    public static string Balloon(string title)
+    // Waits for the tray balloon with this title, closes it (or clicks it, as the user does) and
+    // returns its text.
+    public static string Balloon(string title, bool click = false)
     {
         Form? b = null;
         Assert.True(Wait(() => (b = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f =>
             f.GetType().Name == "BalloonWindow" && Private(f, "title").StartsWith(title)))) != null), "no balloon " + title);
         var text = Private(b!, "text");
-        Ui(() => b!.Close());
+        if (click) Ui(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) }));
+        else Ui(() => b!.Close());
         return text;
     }
 

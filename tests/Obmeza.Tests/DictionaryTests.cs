@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -64,22 +63,10 @@ public class DictionaryTests
         System.Threading.Thread.Sleep(1500);
         Desk.Field = Desk.Field.Replace("speech", "SpeechKit");
         Assert.True(Desk.Wait(() => Dictionary.All().Any(e => e.Word == "SpeechKit" && e.HeardAs.SequenceEqual(new[] { "speech" }))));
-        Assert.Equal("Next time \"speech\" will be typed as \"SpeechKit\". Click to undo.", ClickBalloon("Obmeza learned \"SpeechKit\""));
+        Assert.Equal("Next time \"speech\" will be typed as \"SpeechKit\". Click to undo.", Desk.Balloon("Obmeza learned \"SpeechKit\"", click: true));
         Assert.DoesNotContain(Dictionary.All(), e => e.Word == "SpeechKit");
         Desk.Stop();
         Environment.SetEnvironmentVariable("OBMEZA_MIC", null);
-    }
-
-    // Waits for the tray balloon titled `title`, clicks it as the user does and returns its text.
-    static string ClickBalloon(string title)
-    {
-        Form? b = null;
-        string Private(string name) => (string)b!.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(b);
-        Assert.True(Desk.Wait(() => (b = Desk.Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow"))) != null && Private("title") == title));
-        var text = Private("text");
-        Desk.Ui(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) }));
-        return text;
     }
 
     [Fact]
