@@ -10,7 +10,7 @@ sealed class Recorder : IDisposable
 {
     public event Action<float>? Level;
     public event Action<byte[]>? Audio;
-    public VoiceGate Gate { get; private set; } = new VoiceGate();
+    public VoiceGate Gate = new VoiceGate();
     public string? AudioFile;
     // Peak of the raw input: a dead mic's hiss stays low here, where the Booster could lift it.
     public int Loudest;
