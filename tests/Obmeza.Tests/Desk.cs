@@ -126,13 +126,24 @@ static class Desk
         return text;
     }
 
+    public static void Run(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
+
+    // What the microphone stand-in plays: espeak-ng saying the words as 16 kHz mono 16-bit, with a
+    // moment of quiet room before and after, so the voice gate can measure the room.
+    public static string Speech(string name, string words)
+    {
+        var wav = Path.Combine(Path.GetTempPath(), "obmeza-" + name + ".wav");
+        Run("espeak-ng", $"-w {wav}.raw.wav \"{words}\"");
+        Run("sox", $"{wav}.raw.wav -r 16000 -c 1 -b 16 {wav} pad 0.2 0.5");
+        return wav;
+    }
+
     // Signs in the way a user does here (the launcher and the browser stand-in), then takes the
     // session it saved into this process.
     public static void SignIn()
     {
         if (Session.SignedIn) return;
-        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Repo, "bin/stubs/signin/signin.dll")}\" \"{typeof(TrayApp).Assembly.Location}\"") { UseShellExecute = false });
-        p.WaitForExit();
+        Run("dotnet", $"\"{Path.Combine(Repo, "bin/stubs/signin/signin.dll")}\" \"{typeof(TrayApp).Assembly.Location}\"");
         Session.Save(JsonConvert.DeserializeObject<Session>(File.ReadAllText(Path.Combine(Settings.DataDir, "session.json"))));
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -43,15 +42,10 @@ public class DictionaryTests
 
     static string Account() => Cloud.PullDictionaryAsync().Result ?? "";
 
-    static void Run(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
-
     [Fact]
     public void AWordFixedAfterDictationIsLearnedAndTheBalloonUndoesIt()
     {
-        var wav = Path.Combine(Path.GetTempPath(), "learn.wav");
-        Run("espeak-ng", $"-w {wav}.22k.wav \"please write the notes for the meeting today\"");
-        Run("sox", $"{wav}.22k.wav -r 16000 -c 1 -b 16 {wav}");
-        Environment.SetEnvironmentVariable("OBMEZA_MIC", wav);
+        Environment.SetEnvironmentVariable("OBMEZA_MIC", Desk.Speech("learn", "please write the notes for the meeting today"));
         Desk.SignIn();
         Desk.Start();
         Desk.Key(17, true); Desk.Key(91, true);

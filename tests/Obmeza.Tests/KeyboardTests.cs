@@ -24,13 +24,6 @@ public class KeyboardTests
 
     static string Log(List<string> log) => Desk.Ui(() => string.Join(" ", log));
 
-    // Picks an item of the tray's "Talk shortcut" menu.
-    static void Menu(string item) => Desk.Ui(() =>
-    {
-        var talk = Desk.Get<NotifyIcon>("tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Talk shortcut");
-        talk.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == item).PerformClick();
-    });
-
     static void Type(string text)
     {
         foreach (var c in text) Desk.Tap(char.ToUpperInvariant(c));
@@ -41,12 +34,12 @@ public class KeyboardTests
     {
         Session.Clear();
         var log = Start();
-        Menu("Hold Right Alt");
+        Desk.Ui(Desk.Item("Hold Right Alt").PerformClick);
         Desk.Tap(17, 91);       // the old shortcut starts nothing now
         Desk.Tap(165);
         Assert.True(Desk.Wait(() => Log(log) == "start end"));
 
-        var choose = Task.Run(() => Menu("Choose my own…"));
+        var choose = Task.Run(() => Desk.Ui(Desk.Item("Choose my own").PerformClick));
         ShortcutForm? form = null;
         Assert.True(Desk.Wait(() => (form = Desk.Ui(() => Application.OpenForms.OfType<ShortcutForm>().FirstOrDefault(f => f.Visible))) != null));
         Desk.Tap(0xA3, 0xA0, 75);        // Right Ctrl + Left Shift + K
@@ -61,7 +54,7 @@ public class KeyboardTests
         // K went nowhere: swallowed while captured and while it completed the shortcut.
         Assert.Equal("", Desk.Field);
 
-        Menu("Hold Ctrl + Win");
+        Desk.Ui(Desk.Item("Hold Ctrl + Win").PerformClick);
         Assert.True(Shortcut.Same(Shortcut.CtrlWin, Shortcut.Current));
         Desk.Stop();
     }

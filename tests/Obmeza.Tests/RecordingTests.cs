@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,17 +13,11 @@ namespace Obmeza.Tests;
 // microphone stand-in playing OBMEZA_MIC; then the sound rules a recording rests on.
 public class RecordingTests
 {
-    static readonly string Speech = Wav("speech", "espeak-ng", "-w {0}.raw.wav \"Please write this down for me\"", "{0}.raw.wav -r 16000 -c 1 -b 16 {0} pad 0.2 0.5");
-    static readonly string Silent = Wav("silent", "sox", "-n -r 16000 -c 1 -b 16 {0} trim 0 3", null);
+    static readonly string Speech = Desk.Speech("speech", "Please write this down for me");
+    static readonly string Silent = Path.Combine(Path.GetTempPath(), "obmeza-silent.wav");
     const string Typed = "^Heard [0-9.]+ seconds of [^.]+\\.$";
 
-    static string Wav(string name, string tool, string args, string? sox)
-    {
-        var path = Path.Combine(Path.GetTempPath(), "obmeza-" + name + ".wav");
-        Process.Start(new ProcessStartInfo(tool, string.Format(args, path)) { UseShellExecute = false }).WaitForExit();
-        if (sox != null) Process.Start(new ProcessStartInfo("sox", string.Format(sox, path)) { UseShellExecute = false }).WaitForExit();
-        return path;
-    }
+    static RecordingTests() => Desk.Run("sox", $"-n -r 16000 -c 1 -b 16 {Silent} trim 0 3");
 
     static void Mic(string? wav) => Environment.SetEnvironmentVariable("OBMEZA_MIC", wav);
     static T Part<T>(string name) => (T)typeof(Pill).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Desk.Get<Pill>("pill"));

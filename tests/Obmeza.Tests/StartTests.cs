@@ -67,7 +67,7 @@ public class StartTests
         // A link that names a program is never started.
         var script = Path.Combine(Desk.Dir, "run.sh");
         File.WriteAllText(script, "#!/bin/sh\ntouch \"$0.ran\"\n");
-        Desk.Ui(() => System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit());
+        Desk.Run("chmod", "+x " + script);
         typeof(TrayApp).GetMethod("Open", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { script });
         System.Threading.Thread.Sleep(500);
         Assert.False(File.Exists(script + ".ran"));
