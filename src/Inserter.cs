@@ -52,15 +52,16 @@ static class Inserter
     public static string CopySelection()
     {
         // Ctrl+C while the Magic Key's Win or Alt is still held would reach the target as another
-        // shortcut. Waits at most 2 seconds.
+        // shortcut. Waits at most 2 seconds, handling messages meanwhile: the keyboard hook runs on
+        // this thread's queue, and the key releases and the copy wait on it.
         var held = Stopwatch.StartNew();
         while ((Native.IsDown(0x5B) || Native.IsDown(0x5C) || Native.IsDown(0x12)) && held.ElapsedMilliseconds < 2000)
-            Thread.Sleep(20);
+        { Application.DoEvents(); Thread.Sleep(20); }
         // Emptied first, so a copy of nothing reads as "" (and read, for Mono, as in Paste).
         Clipboard.Clear();
         Clipboard.ContainsText();
         Native.Send(Chord(0x43));
-        for (int i = 0; i < 20 && !Clipboard.ContainsText(); i++) Thread.Sleep(50);
+        for (int i = 0; i < 20 && !Clipboard.ContainsText(); i++) { Application.DoEvents(); Thread.Sleep(50); }
         return Clipboard.GetText();
     }
 }

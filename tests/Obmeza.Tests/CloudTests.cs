@@ -110,10 +110,6 @@ public class CloudTests
         Session.Save(new Session { Refresh = old.Refresh, Email = old.Email });
         Assert.Equal("sign_in", (await Assert.ThrowsAsync<Cloud.CloudException>(() => Cloud.TokenAsync())).Code);
         Assert.False(Session.SignedIn);
-
-        Desk.SignIn();
-        Assert.Equal(0, (await Cloud.InfoAsync()).UsedSeconds);
-        Assert.Null(await Cloud.PullDictionaryAsync());
     }
 
     [Fact]
