@@ -8,7 +8,8 @@ namespace Obmeza;
 // The window behind the tray icon, in the welcome window's colours: Home (minutes, history), Dictionary, Account.
 sealed class MainWindow : Form
 {
-    static readonly Color Indigo = Color.FromArgb(30, 20, 70), Violet = Color.FromArgb(91, 43, 224),
+    // The app's palette, which the pill and the shortcut window use too.
+    public static readonly Color Indigo = Color.FromArgb(30, 20, 70), Violet = Color.FromArgb(91, 43, 224),
         Lavender = Color.FromArgb(217, 210, 245), Deep = Color.FromArgb(44, 32, 98);
     static readonly string[] Sections = { "home", "dictionary", "account" };
 

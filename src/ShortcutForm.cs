@@ -8,10 +8,6 @@ namespace Obmeza;
 // Asks for a new talk shortcut: the keys are read through the keyboard hook while this is open.
 sealed class ShortcutForm : Form
 {
-    static readonly Color Indigo = Color.FromArgb(30, 20, 70);
-    static readonly Color Violet = Color.FromArgb(91, 43, 224);
-    static readonly Color Lavender = Color.FromArgb(217, 210, 245);
-
     readonly KeyboardHook keys;
     readonly Label combo;
     readonly Button save;
@@ -26,20 +22,20 @@ sealed class ShortcutForm : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         AutoScaleDimensions = new SizeF(96f, 96f);
         ClientSize = new Size(380, 220);
-        BackColor = Indigo; ForeColor = Color.White;
+        BackColor = MainWindow.Indigo; ForeColor = Color.White;
         Font = new Font("Segoe UI", 10F);
 
         var title = new Label { Text = "Press your new talk shortcut", Font = new Font("Segoe UI Semibold", 14F), AutoSize = false,
             TextAlign = ContentAlignment.MiddleCenter, Size = new Size(380, 36), Location = new Point(0, 18) };
-        var hint = new Label { Text = "Hold the keys together, then let go.", ForeColor = Lavender, AutoSize = false,
+        var hint = new Label { Text = "Hold the keys together, then let go.", ForeColor = MainWindow.Lavender, AutoSize = false,
             TextAlign = ContentAlignment.MiddleCenter, Size = new Size(380, 24), Location = new Point(0, 56) };
-        combo = new Label { Text = "…", Font = new Font("Segoe UI Semibold", 16F), BackColor = Color.FromArgb(44, 32, 98),
+        combo = new Label { Text = "…", Font = new Font("Segoe UI Semibold", 16F), BackColor = MainWindow.Deep,
             AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Size = new Size(320, 52), Location = new Point(30, 90) };
-        save = new Button { Text = "Save", Enabled = false, FlatStyle = FlatStyle.Flat, BackColor = Violet,
+        save = new Button { Text = "Save", Enabled = false, FlatStyle = FlatStyle.Flat, BackColor = MainWindow.Violet,
             ForeColor = Color.White, Size = new Size(100, 34), Location = new Point(250, 166), Cursor = Cursors.Hand };
         save.FlatAppearance.BorderSize = 0;
         save.Click += (s, e) => { Shortcut.Set(captured!); DialogResult = DialogResult.OK; };
-        var cancel = new Button { Text = "Cancel", FlatStyle = FlatStyle.Flat, ForeColor = Lavender,
+        var cancel = new Button { Text = "Cancel", FlatStyle = FlatStyle.Flat, ForeColor = MainWindow.Lavender,
             Size = new Size(100, 34), Location = new Point(140, 166), DialogResult = DialogResult.Cancel };
         Controls.AddRange(new Control[] { title, hint, combo, save, cancel });
 
