@@ -112,7 +112,11 @@ namespace Obmeza
                         var buf = new byte[8192];
                         // A single read of up to 8192 bytes is taken, and only its request line is
                         // used.
-                        var read = await stream.ReadAsync(buf, 0, buf.Length);
+                        // A browser may open a spare connection that never sends. It is dropped after
+                        // a few seconds, so the callback behind it in the backlog is still read.
+                        var reading = stream.ReadAsync(buf, 0, buf.Length);
+                        if (await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(5), cancel)) != reading) continue;
+                        var read = reading.Result;
                         var request = Encoding.ASCII.GetString(buf, 0, read);
                         var firstLine = request.Split('\n')[0].Split(' ');
                         var pathAndQuery = firstLine.Length > 1 ? firstLine[1] : "/";
@@ -334,7 +338,8 @@ namespace Obmeza
             var rows = JArray.Parse(await res.Content.ReadAsStringAsync());
             // Null when the request fails, no row exists, or the row has no entries. Otherwise the
             // entries come back as compact JSON.
-            return rows.Count > 0 ? rows[0]["entries"]?.ToString(Formatting.None) : null;
+            return rows.Count > 0 && rows[0]["entries"] is JToken entries && entries.Type != JTokenType.Null
+                ? entries.ToString(Formatting.None) : null;
         }
 
         public static async Task PushDictionaryAsync(string entriesJson)
@@ -349,7 +354,9 @@ namespace Obmeza
             var req = Request(HttpMethod.Post, "/rest/v1/user_dictionary?on_conflict=user_id", await TokenAsync());
             req.Headers.Add("Prefer", "resolution=merge-duplicates,return=minimal");
             req.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            await Http.SendAsync(req);
+            var res = await Http.SendAsync(req);
+            if (!res.IsSuccessStatusCode)
+                throw new CloudException("server", $"Couldn't sync the dictionary ({(int)res.StatusCode}).");
         }
 
         // Feedback goes to the feedback table, tagged with the windows platform.

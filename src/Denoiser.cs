@@ -69,11 +69,11 @@ namespace Obmeza
                 power[k] = fft[k].X * fft[k].X + fft[k].Y * fft[k].Y;
                 total += power[k]; noiseTotal += noise[k];
             }
-            if (learned < 10)   // the first ten frames seed the noise estimate
+            if (learned < 10)   // the first ten frames with any sound seed the noise estimate
             {
-                // Dividing by 10 makes the seed the mean of the first ten frames.
-                for (int k = 0; k < Bins; k++) noise[k] += power[k] / 10;
-                learned++;
+                // Dividing by 10 makes the seed the mean of those ten frames. Digital silence, as at the
+                // start of many capture streams, holds no noise to learn and doesn't count.
+                if (total > 0) { for (int k = 0; k < Bins; k++) noise[k] += power[k] / 10; learned++; }
             }
             else if (total < noiseTotal * 2.5f)   // only quiet frames refresh the noise estimate
             {

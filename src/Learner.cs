@@ -197,12 +197,12 @@ static class Learner
 
     static bool SentenceStart(string text, int at)
     {
-        // Walks back past whitespace and opening quotes or brackets. The start of the text counts
-        // as a sentence start, and so does a colon.
+        // Walks back past whitespace other than a line break, and past opening quotes or brackets.
+        // The start of the text counts as a sentence start, and so do a colon and a new line.
         for (int k = at - 1; k >= 0; k--)
         {
             char c = text[k];
-            if (char.IsWhiteSpace(c) || c == '"' || c == '\'' || c == '(' || c == '“') continue;
+            if (c != '\n' && char.IsWhiteSpace(c) || c == '"' || c == '\'' || c == '(' || c == '“') continue;
             return c == '.' || c == '!' || c == '?' || c == ':' || c == '\n';
         }
         return true;

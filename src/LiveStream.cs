@@ -77,9 +77,10 @@ sealed class LiveStream : IDisposable
     }
 
     /// <summary>
-    /// Chunks are silently dropped once the stream has failed or FinishAsync has closed the queue.
+    /// Chunks are silently dropped once the stream has failed or FinishAsync has closed the queue,
+    /// also when another thread closes it between the check and the Add.
     /// </summary>
-    public void Send(byte[] chunk) { if (!Failed && !outbox.IsAddingCompleted) outbox.Add(chunk); }
+    public void Send(byte[] chunk) { if (!Failed && !outbox.IsAddingCompleted) try { outbox.Add(chunk); } catch (InvalidOperationException) { } }
 
     async Task SendLoop()
     {
@@ -105,13 +106,16 @@ sealed class LiveStream : IDisposable
     {
         var buffer = new byte[16384];
         var sb = new StringBuilder();
+        // One decoder for the whole stream keeps a character that is split across frames whole.
+        var utf8 = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (ws.State == WebSocketState.Open && !cts.IsCancellationRequested)
             {
                 var r = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
                 if (r.MessageType == WebSocketMessageType.Close) break;
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                sb.Append(chars, 0, utf8.GetChars(buffer, 0, r.Count, chars, 0));
                 // A message may span several frames; text is parsed only once the last frame is
                 // in.
                 if (!r.EndOfMessage) continue;

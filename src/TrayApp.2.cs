@@ -269,8 +269,8 @@ namespace Obmeza
 
                 var latest = new Version((string)info["version"]);
                 // The server's url is used for the balloon click, with the site download page as
-                // the fallback when it is missing.
-                updateUrl = (string)info["url"] ?? "https://obmeza.example/windows";
+                // the fallback when it is missing. It is kept only when an update is offered.
+                updateUrl = latest > AppVersion ? (string)info["url"] ?? "https://obmeza.example/windows" : null;
                 // This is a Version comparison, so 1.10.0 is newer than 1.9.0, unlike a string
                 // comparison.
                 if (latest > AppVersion)

@@ -33,6 +33,7 @@ namespace Obmeza
         LiveStream live;
         int usedSeconds = 0, limitSeconds = 0;
         string updateUrl;
+        Font boldFont;                 // made once, as the menu is rebuilt on every open
         Action balloonUndo;            // what a click on the tray balloon undoes (e.g. a dictionary fix)
         Icon appIcon;
         MainWindow main;
@@ -130,11 +131,14 @@ namespace Obmeza
         void BuildMenu()
         {
             var menu = tray.ContextMenuStrip;
+            // The old items are disposed once cleared, so their handles don't pile up.
+            var old = menu.Items.Cast<ToolStripItem>().ToList();
             menu.Items.Clear();
+            foreach (var item in old) item.Dispose();
             var s = Settings.Current;
 
             var status = new ToolStripMenuItem(Session.SignedIn ? "Signed in as " + Session.Current.Email : "Not signed in") { Enabled = false };
-            menu.Items.Add(new ToolStripMenuItem("Open Obmeza", null, (a, b) => { if (Session.SignedIn) ShowMain(); else ShowWelcome(); }) { Font = new Font(menu.Font, FontStyle.Bold) });
+            menu.Items.Add(new ToolStripMenuItem("Open Obmeza", null, (a, b) => { if (Session.SignedIn) ShowMain(); else ShowWelcome(); }) { Font = boldFont ??= new Font(menu.Font, FontStyle.Bold) });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(status);
             if (Session.SignedIn && limitSeconds > 0)
@@ -309,9 +313,9 @@ namespace Obmeza
                 Settings.Save();
                 if (info == null) return;
                 var latest = new Version((string)info["version"]);
-                // The URL is stored even when no update is offered. The balloon click opens it
-                // only when no undo is waiting.
-                updateUrl = (string)info["url"] ?? "https://obmeza.example/windows";
+                // The URL is stored only when an update is offered, so a click on another balloon
+                // opens nothing. The balloon click opens it only when no undo is waiting.
+                updateUrl = latest > AppVersion ? (string)info["url"] ?? "https://obmeza.example/windows" : null;
                 if (latest > AppVersion)
                     tray.ShowBalloonTip(8000, "Obmeza " + latest.ToString(3) + " is ready",
                         "Click here to download it, then open the file to update.", ToolTipIcon.Info);

@@ -98,7 +98,7 @@ internal sealed class VoiceGate
     {
       // Rise fast, fall slowly, so a quiet trough mid-sentence doesn't open the window on other voices.
       voiceDb = db > voiceDb ? voiceDb * 0.7 + db * 0.3 : voiceDb * 0.97 + db * 0.03;
-      hold = HoldFrames;
+      hold = HoldFrames; otherVoiceFrames = 0;
       return true;
     }
     // In a quiet room the keep-window is wider.
@@ -107,7 +107,7 @@ internal sealed class VoiceGate
     // in a quiet room.
     if (db >= voiceDb - keep)
     {
-      hold = HoldFrames;
+      hold = HoldFrames; otherVoiceFrames = 0;
       return true;
     }
     if (hold > 0)
@@ -115,8 +115,10 @@ internal sealed class VoiceGate
       hold--;
       return true;
     }
-    // Ten dropped speech frames (200ms) of someone else mark the room as busy.
-    if (speech && ++otherVoiceFrames >= 10) Busy = true;
+    // A run of ten dropped speech frames (200ms) of someone else marks the room as busy. Your voice
+    // or a dropped quiet frame ends the run.
+    otherVoiceFrames = speech ? otherVoiceFrames + 1 : 0;
+    if (otherVoiceFrames >= 10) Busy = true;
     return false;
   }
 }

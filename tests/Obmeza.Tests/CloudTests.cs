@@ -16,7 +16,9 @@ public class CloudTests
     public void SignInThroughTheBrowserShowsTheAccountInTheTray()
     {
         Session.Clear();
-        Desk.SignIn();
+        // The browser first opens a spare connection to the callback and sends nothing on it.
+        Environment.SetEnvironmentVariable("OBMEZA_SPARE_CONNECTION", "1");
+        try { Desk.SignIn(); } finally { Environment.SetEnvironmentVariable("OBMEZA_SPARE_CONNECTION", null); }
         Assert.Contains("you@example.com", File.ReadAllText(Path.Combine(Settings.DataDir, "session.json")));
         Desk.Start();
         var tray = Desk.Get<NotifyIcon>("tray");

@@ -126,7 +126,12 @@ static class Desk
         return text;
     }
 
-    public static void Run(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
+    // A run that hasn't ended in a minute fails the test instead of hanging it.
+    public static void Run(string file, string args)
+    {
+        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
+        if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException(file + " " + args); }
+    }
 
     // What the microphone stand-in plays: espeak-ng saying the words as 16 kHz mono 16-bit, with a
     // moment of quiet room before and after, so the voice gate can measure the room.

@@ -156,6 +156,10 @@ public class RecordingTests
         var output = Run(input, new Denoiser().Process);
         double Rms(byte[] b, int from, int to) => Math.Sqrt(Enumerable.Range(from, to - from).Average(i => (double)S(b, i) * S(b, i)));
         Assert.True(Rms(output, 4000, 8000) < 0.6 * Rms(input, 4000, 8000));
+        // A stream that opens with digital silence still learns the hiss that follows it.
+        var late = Pcm(16000, i => i < 3072 ? 0 : noise.Next(-2000, 2001));
+        var cleaned = Run(late, new Denoiser().Process);
+        Assert.True(Rms(cleaned, 12000, 16000) < 0.6 * Rms(late, 12000, 16000));
         // The tone's amplitude, whatever its phase, past the latency and the gain's smoothing.
         double re = 0, im = 0;
         for (int i = 9024; i < 16000; i++) { re += S(output, i) * Math.Cos(2 * Math.PI * i / 16); im += S(output, i) * Math.Sin(2 * Math.PI * i / 16); }
