@@ -63,7 +63,7 @@ namespace Obmeza
                 // With slope 0.2 past 24000, an input of 30000 comes out as 25200.
                 if (v > 24000) v = 24000 + (v - 24000) * 0.2;        // soft knee below the clip rails
                 else if (v < -24000) v = -24000 + (v + 24000) * 0.2;
-                short s = (short)Math.Max(-32768, Math.Min(32767, v));
+                short s = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, v));
                 buf[i] = (byte)(s & 0xff);
                 buf[i + 1] = (byte)(s >> 8);
             }

@@ -20,12 +20,12 @@ namespace Obmeza
         private const int Bins = 257;
         private const float Alpha = 1.1f;   // subtraction factor
         private const float Floor = 0.35f;  // never gate a bin lower than this
-        private readonly float[] window = new float[512];
-        private readonly NAudio.Dsp.Complex[] fft = new NAudio.Dsp.Complex[512];
-        private readonly float[] frame = new float[512]; // [0,256) carried over, [256,512) fresh
-        private readonly float[] ola = new float[512];   // synthesis accumulator for the next hop
-        private readonly float[] noise = new float[257];
-        private readonly float[] gain = new float[257];
+        private readonly float[] window = new float[N];
+        private readonly NAudio.Dsp.Complex[] fft = new NAudio.Dsp.Complex[N];
+        private readonly float[] frame = new float[N]; // [0,256) carried over, [256,512) fresh
+        private readonly float[] ola = new float[N];   // synthesis accumulator for the next hop
+        private readonly float[] noise = new float[Bins];
+        private readonly float[] gain = new float[Bins];
         private int fill, learned;
         private readonly Queue<short> output = new Queue<short>();
 
@@ -98,7 +98,7 @@ namespace Obmeza
             {
                 // Clamp before the cast, since converting an out-of-range float to short does not
                 // saturate.
-                float v = Math.Max(-32768, Math.Min(32767, ola[i]));
+                float v = Math.Max(short.MinValue, Math.Min(short.MaxValue, ola[i]));
                 output.Enqueue((short)v);
             }
             Array.Copy(ola, H, ola, 0, H);     // shift the accumulator by one hop, zero the tail
