@@ -220,7 +220,7 @@ sealed class KeyboardHook : IDisposable
 
         bool shift = Native.IsDown(0x10);
         char ch;
-        if (vk == 32) // Space: expand if the buffer ends with a key.
+        if (vk == Native.VK_SPACE) // Space: expand if the buffer ends with a key.
         {
             var text = typed.ToString();
             typed.Clear();
