@@ -73,7 +73,7 @@ sealed class KeyboardHook : IDisposable
 
         var kb = Marshal.PtrToStructure<Native.KBDLLHOOKSTRUCT>(lParam);
         // Don't process our own injected keys as new input (prevents feedback).
-        if ((kb.flags & Native.LLKHF_INJECTED) != 0 && (IntPtr)kb.dwExtraInfo == Native.ObmezaTag)
+        if ((kb.flags & Native.LLKHF_INJECTED) != 0 && kb.dwExtraInfo == Native.ObmezaTag)
             return Native.CallNextHookEx(hook, nCode, wParam, lParam);
 
         int vk = (int)kb.vkCode;

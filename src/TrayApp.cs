@@ -100,7 +100,7 @@ namespace Obmeza
 
         public void Invoke(Action a)
         {
-            if (invoker.InvokeRequired) invoker.Invoke((Delegate)a);
+            if (invoker.InvokeRequired) invoker.Invoke(a);
             else a();
         }
 
