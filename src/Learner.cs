@@ -162,15 +162,15 @@ static class Learner
             // j0 + 1 < 0 happens when the first match is field word 0, which puts the virtual
             // anchor at -2.
             if (n < 1 || n > 3 || m < 1 || m > 2 || j0 + 1 < 0 || j1 - 1 >= fld.Count) continue;
-            var wng = string.Join(" ", ins.Skip(i0 + 1).Take(n).Select(t => t.Text));
+            var wrong = string.Join(" ", ins.Skip(i0 + 1).Take(n).Select(t => t.Text));
             var fr0 = fld[j0 + 1];
             var fr1 = fld[j1 - 1];
             // The span runs from the first to the last field word and keeps the punctuation and
             // spacing between them.
             var right = fieldText.Substring(fr0.Start, fr1.Start + fr1.Text.Length - fr0.Start);
             if (Regex.IsMatch(right, "[\\r\\n]") || right.Length > 40) continue;
-            if (Accept(wng, right, fieldText, fr0.Start))
-                yield return new Learned { Word = right, HeardAs = wng };
+            if (Accept(wrong, right, fieldText, fr0.Start))
+                yield return new Learned { Word = right, HeardAs = wrong };
         }
     }
 

@@ -155,18 +155,18 @@ namespace Obmeza
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(new ToolStripMenuItem("Dictionary…", null, (a, b) => ShowMain("dictionary")));
 
-            var shortcutM = new ToolStripMenuItem("Talk shortcut");
+            var talkShortcut = new ToolStripMenuItem("Talk shortcut");
             var cur = Shortcut.Current;
             bool custom = !(Shortcut.Same(cur, Shortcut.CtrlWin) || Shortcut.Same(cur, Shortcut.RightAlt));
-            shortcutM.DropDownItems.Add(Radio("Hold Ctrl + Win", Shortcut.Same(cur, Shortcut.CtrlWin), () => Shortcut.Set(Shortcut.CtrlWin)));
-            shortcutM.DropDownItems.Add(Radio("Hold Right Alt", Shortcut.Same(cur, Shortcut.RightAlt), () => Shortcut.Set(Shortcut.RightAlt)));
-            shortcutM.DropDownItems.Add(Radio(custom ? $"Hold {Shortcut.Describe(cur)} (change…)" : "Choose my own…", custom,
+            talkShortcut.DropDownItems.Add(Radio("Hold Ctrl + Win", Shortcut.Same(cur, Shortcut.CtrlWin), () => Shortcut.Set(Shortcut.CtrlWin)));
+            talkShortcut.DropDownItems.Add(Radio("Hold Right Alt", Shortcut.Same(cur, Shortcut.RightAlt), () => Shortcut.Set(Shortcut.RightAlt)));
+            talkShortcut.DropDownItems.Add(Radio(custom ? $"Hold {Shortcut.Describe(cur)} (change…)" : "Choose my own…", custom,
                 () => {
                     using (var sf = new ShortcutForm(appIcon, keys))
                         if (sf.ShowDialog() == DialogResult.OK)
                             tray.ShowBalloonTip(3000, "Shortcut saved", ShortcutHint(), ToolTipIcon.None);
                 }));
-            menu.Items.Add(shortcutM);
+            menu.Items.Add(talkShortcut);
 
             var language = new ToolStripMenuItem("Language");
             language.DropDownItems.Add(Radio("English (India)", s.Language == "en-IN", () => { s.Language = "en-IN"; Settings.Save(); }));
